@@ -49,3 +49,10 @@ public static partial class Validation
     [GeneratedRegex("^(?:[0-9]{2}H[12]|2004|1909|1903|1809|1803|1709|1703)$")]
     private static partial Regex ReleasePattern();
 }
+public static class UrlPolicy
+{
+    /// <summary>
+    /// Only https addresses without a user name or password are allowed.
+    /// </summary>
+    public static void Validate(Uri url) { if (url.Scheme != Uri.UriSchemeHttps || url.UserInfo.Length > 0) throw new InvalidDataException("Adresa trebuie sa fie https, fara utilizator sau parola."); }
+}
