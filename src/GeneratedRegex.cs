@@ -12,8 +12,8 @@ namespace System.Text.RegularExpressions
     [AttributeUsage(AttributeTargets.Method)]
     internal sealed class GeneratedRegexAttribute(string pattern, RegexOptions options = RegexOptions.None) : Attribute
     {
-        static readonly ConcurrentDictionary<MethodInfo, Regex> Built = new();
-        internal static Regex For(Type type, [CallerMemberName] string method = "") => Built.GetOrAdd(type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!, m => m.GetCustomAttribute<GeneratedRegexAttribute>()!.Create());
+        static readonly ConcurrentDictionary<(Type Type, string Method), Regex> Built = new();
+        internal static Regex For(Type type, [CallerMemberName] string method = "") => Built.GetOrAdd((type, method), key => key.Type.GetMethod(key.Method, BindingFlags.NonPublic | BindingFlags.Static)!.GetCustomAttribute<GeneratedRegexAttribute>()!.Create());
         Regex Create() => new(pattern, options);
     }
 }
