@@ -35,7 +35,7 @@ public static partial class Validation
     /// Allows 1 to 120 characters. Windows reserved device names are refused with any extension, so
     /// "nul.exe" fails.
     /// </summary>
-    public static bool SafeFilename(string? name) => name is { Length: > 0 and < 121 } && FilenamePattern().IsMatch(name) && !name.Contains("..", StringComparison.Ordinal) && !Regex.IsMatch(Path.GetFileNameWithoutExtension(name), "^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$", RegexOptions.IgnoreCase);
+    public static bool SafeFilename(string? name) => name is { Length: > 0 and < 121 } && FilenamePattern().IsMatch(name) && !name.Contains("..", StringComparison.Ordinal) && !Regex.IsMatch(name.Split('.')[0], "^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])$", RegexOptions.IgnoreCase);
     /// <summary>
     /// Used for ids and optional SHA-256 values: exactly 64 hex characters.
     /// </summary>

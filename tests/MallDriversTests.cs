@@ -19,7 +19,7 @@ public class MallDriversTests
     {
         foreach (string text in new[] { List().Replace("-download", "-report"), List().Replace("\"bytes\"", "\"size\":1,\"bytes\""), List(string.Join(",", Enumerable.Repeat(Item, 33))), List().Replace("book-14", "book-15"),
             List().Replace("https://d.example/p", "http://d.example/p"), List().Replace("https://d.example/p", "https://user@d.example/p"), List().Replace("p/v.exe", "p/v?.exe"),
-            List(Item + "," + Item.Replace(Id, Id.ToUpperInvariant()).Replace("p/v.exe", "p/w.exe")), List().Replace("\"v.exe\"", "\"nul.exe\""), List().Replace("\"sha256\":null", "\"sha256\":\"abc\""), List() + new string(' ', 256 * 1024) })
+            List(Item + "," + Item.Replace(Id, Id.ToUpperInvariant()).Replace("p/v.exe", "p/w.exe")), List().Replace("\"v.exe\"", "\"nul.tar.exe\""), List().Replace("\"sha256\":null", "\"sha256\":\"abc\""), List() + new string(' ', 256 * 1024) })
             Assert.True(Record.Exception(() => Validation.Manifest(Write(text))) is InvalidDataException or JsonException, text.Trim());
     }
 
